@@ -401,7 +401,7 @@ public sealed class Updater
         // Shell execution is turned off because ProcessStartInfo only passes Environment entries
         // to the child when UseShellExecute is false.
         var start = new ProcessStartInfo(AppExe) { WorkingDirectory = AppDir, UseShellExecute = false };
-        start.Environment["DRATAVEL_LAUNCH_PASS"] = DrataVel.Shared.LaunchPass.Create();
+        start.Environment["DRATAVEL_LAUNCH_PASS"] = Automation.LaunchToken.Create();
         Process.Start(start);
     }
 
