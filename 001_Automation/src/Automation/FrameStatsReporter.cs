@@ -90,7 +90,7 @@ public sealed class FrameStatsReporter
     if ( !webBrowser.IsBrowserInitialized || webBrowser.GetBrowser() is not { } browser )
       return;
 
-    Task<JavascriptResponse?>? task = browser.MainFrame.EvaluateScriptAsync( Strings.mN(), Strings.CX() );
+    Task<JavascriptResponse?>? task = browser.MainFrame.EvaluateScriptAsync( FrameScript, Strings.CX() );
 
     // Waits at most 800 ms. A slower or failed evaluation is dropped and the previous figures
     // remain.

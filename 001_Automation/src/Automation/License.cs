@@ -13,6 +13,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Messages;
 using Microsoft.Win32;
+using Mode = DrataVel.Shared.LicenseKind;
 
 namespace Automation;
 
@@ -48,7 +49,7 @@ public sealed record License2(Mode Edition, string HardwareId, DateTime Issued, 
     /// no expiry every time is valid.
     /// </summary>
     public bool IsValidAt(DateTime utc) => Expiry is not { } e || utc < e;
-    public string Describe() => Edition == Mode.Secondary ? Strings.LicenseFieldPerpetual :
+    public string Describe() => Edition == Mode.Developer ? Strings.LicenseFieldPerpetual :
         Expiry is { } e ? Strings.LicenseValidUntilPrefix + e.ToLocalTime().ToString(Strings.MachineListDateTimeFormat) : Strings.LicenseFieldNever;
 
     /// <summary>The exact bytes that get signed/verified.</summary>

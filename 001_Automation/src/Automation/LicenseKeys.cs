@@ -14,5 +14,5 @@ public static class LicenseKeys
     public const string PublicKeyBase64 = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEGvWR+QkOpPNPgSjcoiUI8Dp5oWFKLUqObXZE1FxDdKX1NIqH8SDqWTsQGcNza0OTAqWJWdhftIaQYHypro4/7A==";
 
     /// <summary>Every key the app treats as valid verifier material.</summary>
-    public static readonly string[] KnownKeys = { Strings.LicenseVerificationPublicKey };
+    public static readonly string[] KnownKeys = { PublicKeyBase64 };
 }

@@ -125,7 +125,7 @@ public sealed class MinimapTracker
         }
 
         // When no rectangle is found, the previously cached regions stay in place.
-        RectMath.ScreenRect? rect = RectMath.A(image.a(), image.B(), image.b(), image.D());
+        RectMath.ScreenRect? rect = RectMath.A(image.GetPixels(), image.GetWidth(), image.GetHeight(), image.D());
         if (rect == null)
         {
             return;
@@ -149,7 +149,7 @@ public sealed class MinimapTracker
             hasLogged = true;
             Logger.Write(Messages.Strings.Mt() + current[0].ToString(Messages.Strings.cW()) + Messages.Strings.Cu() + current[2].ToString(Messages.Strings.cW()) + Messages.Strings.lV() + current[1].ToString(Messages.Strings.cW()) + Messages.Strings.Cu() + current[3].ToString(Messages.Strings.cW()) + Messages.Strings.MU());
         }
-        else if (App.IsDeveloper && previous is { Length: 4 } && Enumerable.Range(0, 4).Any(i => Math.Abs(previous[i] - current[i]) >= 10))
+        else if (DrataVel.App.IsDeveloper && previous is { Length: 4 } && Enumerable.Range(0, 4).Any(i => Math.Abs(previous[i] - current[i]) >= 10))
         {
             // This is logged only when some coordinate moved by at least 10 from the previous
             // value.
