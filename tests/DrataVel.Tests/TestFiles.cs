@@ -35,6 +35,10 @@ static class TestFiles
         return port;
     }
 
+    /// <summary>A launch pass made at the given Unix time in milliseconds, as LaunchToken makes them.</summary>
+    public static string PassAt(long ms) => ms + Messages.Strings.FullStop
+        + Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(Messages.Strings.LaunchSecretUtf8), Encoding.UTF8.GetBytes(ms.ToString())));
+
     /// <summary>Writes an executable file (a stand-in program).</summary>
     public static void WriteScript(string path, string text)
     {

@@ -3,10 +3,8 @@
  */
 extern alias launcher;
 using System.Security.Cryptography;
-using System.Text;
 using DrataVel.Shared;
 using launcher::Automation;
-using launcher::Messages;
 
 namespace DrataVel.Tests.Launcher;
 
@@ -31,15 +29,13 @@ public sealed class SignatureAndPassTests
     [Fact]
     public void A_launch_pass_is_accepted_fresh_and_refused_when_too_old_or_altered()
     {
-        static string PassAt(long ms) =>
-            ms + Strings.FullStop + Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(Strings.LaunchSecretUtf8), Encoding.UTF8.GetBytes(ms.ToString())));
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var pass = LaunchToken.Create();
 
         Assert.True(LaunchToken.Verify(pass));
-        Assert.True(LaunchToken.Verify(PassAt(now - 1_000)));
-        Assert.False(LaunchToken.Verify(PassAt(now - 61_000)));
-        Assert.False(LaunchToken.Verify(PassAt(now + 10_000)));
+        Assert.True(LaunchToken.Verify(TestFiles.PassAt(now - 1_000)));
+        Assert.False(LaunchToken.Verify(TestFiles.PassAt(now - 61_000)));
+        Assert.False(LaunchToken.Verify(TestFiles.PassAt(now + 10_000)));
         Assert.False(LaunchToken.Verify(pass[..^1] + (pass[^1] == '0' ? '1' : '0')));
         Assert.False(LaunchToken.Verify((long.Parse(pass.Split('.')[0]) + 1) + pass[pass.IndexOf('.')..]));
         Assert.False(LaunchToken.Verify(null));
