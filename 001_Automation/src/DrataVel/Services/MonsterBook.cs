@@ -50,7 +50,7 @@ public sealed class MonsterBook
     public static string FilePath => Path.Combine(StoragePaths.GetBasePath(), "monsterbook.json");
     public static string PictureFolder => Path.Combine(StoragePaths.GetBasePath(), "MonsterPictures");
 
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions Json = CatalogueJson.Options;
 
     public ObservableCollection<MonsterEntry> Entries { get; } = new();
 
@@ -59,7 +59,7 @@ public sealed class MonsterBook
         try
         {
             if (File.Exists(FilePath))
-                foreach (var entry in JsonSerializer.Deserialize<List<MonsterEntry>>(File.ReadAllText(FilePath)) ?? new List<MonsterEntry>())
+                foreach (var entry in JsonSerializer.Deserialize<List<MonsterEntry>>(File.ReadAllText(FilePath), Json) ?? new List<MonsterEntry>())
                     Entries.Add(entry);
         }
         catch (Exception ex)

@@ -137,7 +137,7 @@ public sealed class SkillBook {
         "Acolyte", "Priest", "High Priest", "Monk", "Champion",
     };
 
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions Json = CatalogueJson.Options;
     /// <summary>
     /// Built once, on the first ShippedIcon call, into a map from icon file name to PNG bytes that
     /// are stored as base64 text; Lazy makes that first build thread-safe by default.
@@ -166,7 +166,7 @@ public sealed class SkillBook {
                 // the packed catalogue in a distributed build
                 : ResourceCrypto.DecryptResource("skillbook.json");
             if (text != null)
-                foreach (var entry in JsonSerializer.Deserialize<List<SkillEntry>>(text) ?? new List<SkillEntry>())
+                foreach (var entry in JsonSerializer.Deserialize<List<SkillEntry>>(text, Json) ?? new List<SkillEntry>())
                     Entries.Add(entry);
         } catch (Exception ex) {
             // Deserialization finishes before any entry is added, so a malformed catalogue leaves
