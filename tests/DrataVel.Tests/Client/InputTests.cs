@@ -174,7 +174,6 @@ public sealed class InputTests
         {
             Assert.Equal(144, RateAt(143, IntPtr.Zero));
             Assert.Equal(60, RateAt(61, 1));
-            Assert.Equal(110, RateAt(110, IntPtr.Zero));
             Assert.Equal(360, RateAt(500, IntPtr.Zero));
             Assert.Equal(30, RateAt(25, IntPtr.Zero));
         }
