@@ -21,10 +21,11 @@ public static class Logger
         try
         {
             var now = DateTime.Now;
+            var folder = StoragePaths.GetLogFolder();
             lock (Lock)
             {
-                Directory.CreateDirectory(StoragePaths.GetLogFolder());
-                File.AppendAllText(Path.Combine(StoragePaths.GetLogFolder(), now.ToString("yyyy-MM-dd") + ".log"),
+                Directory.CreateDirectory(folder);
+                File.AppendAllText(Path.Combine(folder, now.ToString("yyyy-MM-dd") + ".log"),
                     now.ToString("HH:mm:ss.fff ") + line + Environment.NewLine);
             }
         }

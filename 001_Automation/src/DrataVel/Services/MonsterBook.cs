@@ -33,9 +33,8 @@ public sealed partial class MonsterEntry : ObservableObject
         {
             try
             {
-                return Picture is not null && File.Exists(Path.Combine(MonsterBook.PictureFolder, Picture))
-                    ? SkillBook.Image(File.ReadAllBytes(Path.Combine(MonsterBook.PictureFolder, Picture)))
-                    : null;
+                var file = Picture is null ? null : Path.Combine(MonsterBook.PictureFolder, Picture);
+                return file is not null && File.Exists(file) ? SkillBook.Image(File.ReadAllBytes(file)) : null;
             }
             catch
             {
