@@ -1,8 +1,8 @@
 /*
  * The Launcher's start: removes the copy left by its last self-update, checks the update list,
  * replaces itself when a newer Launcher is listed, otherwise installs the changed files of the
- * Client unless it is running, shows the news with its pictures and starts the Client with a
- * launch pass. Progress goes to the console.
+ * Client, or a new version that only drops files, unless it is running, shows the news with its
+ * pictures and starts the Client with a launch pass. Progress goes to the console.
  */
 using System.Diagnostics;
 using DrataVel.Launcher;
@@ -25,7 +25,7 @@ try
         }
         if (updater.AppRunning())
             Console.WriteLine("DrataVel is running: the update waits for the next start.");
-        else if (updater.ChangedFiles() is { Count: > 0 } changed)
+        else if (updater.ChangedFiles() is var changed && (changed.Count > 0 || updater.Latest!.Version != updater.Installed().Version))
             await updater.UpdateAppAsync(changed, cancel.Token);
         else
             Console.WriteLine("DrataVel is up to date.");

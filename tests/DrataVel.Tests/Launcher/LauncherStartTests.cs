@@ -42,7 +42,8 @@ public sealed class LauncherStartTests
     public void The_launcher_installs_shows_the_news_and_starts_the_client_with_a_launch_pass()
     {
         var list = new ListFolder();
-        list.AddPart("core", ("DrataVel.exe", "#!/bin/sh\nd=$(dirname \"$0\")\nenv > \"$d/env.tmp\" && mv \"$d/env.tmp\" \"$d/env.txt\"\n"));
+        var client = ("DrataVel.exe", "#!/bin/sh\nd=$(dirname \"$0\")\nenv > \"$d/env.tmp\" && mv \"$d/env.tmp\" \"$d/env.txt\"\n");
+        list.AddPart("core", client, ("dropped.txt", "d"));
         File.WriteAllText(Path.Combine(list.Dir, "news.json"), """{"items":[{"title":"Hello","text":"","image":""}]}""");
         var dir = NewLauncher(list.Write());
 
@@ -52,6 +53,15 @@ public sealed class LauncherStartTests
         WaitFor(env);
         var pass = File.ReadLines(env).Single(l => l.StartsWith(LaunchToken.LaunchPassVariable + "="))[(LaunchToken.LaunchPassVariable.Length + 1)..];
         Assert.True(LaunchToken.Verify(pass));
+
+        // A new version that only drops a file is installed too.
+        list.List.Version = "3.0";
+        list.List.Bundles.Clear();
+        list.AddPart("next", client);
+        list.Write();
+        Run(dir);
+        Assert.False(File.Exists(Path.Combine(dir, "app", "dropped.txt")));
+        Assert.Equal("3.0", JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "app", "installed.json"))).RootElement.GetProperty("Version").GetString());
     }
 
     [Fact]
