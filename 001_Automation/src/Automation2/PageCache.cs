@@ -27,7 +27,7 @@ public static class PageCache {
     /// Null until the first Loaded call; Save uses it directly, which holds because Save runs only
     /// after Loaded, under the lock.
     /// </summary>
-    private static Dictionary<string, string[]> Entries;
+    private static OrderedDictionary<string, string[]> Entries;
 
     /// <summary>The number of cached entries.</summary>
     public static int Count() { lock (Lock) { return Loaded().Count; } }
@@ -56,8 +56,9 @@ public static class PageCache {
                 Loaded().Remove(Loaded().Keys.First());
 
             // Only the elements after the key are stored, so a five-element card keeps four. When
-            // the cache was full, keys were removed in the dictionary's enumeration order until
-            // there was room, leaving at most 2000 entries after the add.
+            // the cache was full, the oldest keys were removed (the dictionary keeps the order they
+            // were added in, in names.json too) until there was room, leaving at most 2000 entries
+            // after the add.
             Loaded()[card[0]] = card[1..];
             Save();
             return true;
@@ -94,14 +95,14 @@ public static class PageCache {
     /// Read never returns null, so the file is read at most once per run and later calls reuse the
     /// same dictionary.
     /// </summary>
-    private static Dictionary<string, string[]> Loaded() => Entries ??= Read();
+    private static OrderedDictionary<string, string[]> Loaded() => Entries ??= Read();
 
-    private static Dictionary<string, string[]> Read() {
+    private static OrderedDictionary<string, string[]> Read() {
         try {
             // A missing, unreadable or malformed file, or one holding JSON null, gives an empty
             // cache; the next Save then replaces the file with the in-memory contents.
             if (File.Exists(GetFilePath())
-                && JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(GetFilePath())) is { } stored)
+                && JsonSerializer.Deserialize<OrderedDictionary<string, string[]>>(File.ReadAllText(GetFilePath())) is { } stored)
                 return stored;
         } catch {
         }

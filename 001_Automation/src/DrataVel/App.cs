@@ -1,8 +1,9 @@
 /*
  * The client's start: moves legacy data, builds the WPF application with the theme its controls
  * look up, passes the licence gate, then opens the profile's window when started with
- * Strings.Fb() + an id (as the profile list launches one), otherwise the profile list. The rest of
- * the program reads the licence's kind and the open profile's name from here.
+ * Strings.Fb() + an id (as the profile list launches one) unless it is open already, otherwise the
+ * profile list. The rest of the program reads the licence's kind and the open profile's name from
+ * here.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -33,7 +34,15 @@ public static class App
             return 1;
         IsDeveloper = license.Edition == LicenseKind.Developer;
         application.ShutdownMode = ShutdownMode.OnMainWindowClose;
-        return application.Run(ProfileIdFrom(args) is { } id ? new MainWindow(id) : new ProfileManagerWindow());
+        if (ProfileIdFrom(args) is not { } id)
+            return application.Run(new ProfileManagerWindow());
+        // A profile that is already open is brought forward instead of opened twice.
+        if (ProfileSession.Start(id) is not { } session)
+        {
+            StatusNotifier.A(MainWindow.TitleFor(ProfileName!));
+            return 0;
+        }
+        return application.Run(new MainWindow(session));
     }
 
     /// <summary>The profile id the program was started for, or null for the profile list.</summary>

@@ -18,9 +18,9 @@ public sealed class MainWindow : Window
     private readonly FrameRateBrowser browser;
     private readonly CancellationTokenSource stop = new();
 
-    public MainWindow(string profileId)
+    public MainWindow(ProfileSession session)
     {
-        session = ProfileSession.Start(profileId);
+        this.session = session;
         Title = TitleFor(DrataVel.App.ProfileName!);
         Width = 1280;
         Height = 800;

@@ -25,11 +25,14 @@ public sealed class ProfileSession : IDisposable
     /// <summary>StartupCounter's message when earlier starts kept failing, otherwise null.</summary>
     public string? FailureMessage { get; }
 
-    public static ProfileSession Start(string id)
+    /// <summary>Null when the profile is already open in another window, whose lock is held.</summary>
+    public static ProfileSession? Start(string id)
     {
         App.ProfileName = ProfileStorage.LoadProfiles().FirstOrDefault(p => p.Id == id)?.Name ?? id;
         StoragePaths.BasePath = id;
-        var runningLock = ProfileStorage.HoldRunningLock(id);
+        FileStream runningLock;
+        try { runningLock = ProfileStorage.HoldRunningLock(id); }
+        catch (IOException) { return null; }
         var failure = StartupCounter.TryBeginAttempt() ? null : StartupCounter.FailureMessage;
         return new ProfileSession(runningLock, Settings.Load(), failure);
     }

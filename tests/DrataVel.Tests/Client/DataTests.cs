@@ -99,6 +99,18 @@ public sealed class DataTests
     }
 
     [Fact]
+    public void A_full_names_cache_drops_its_oldest_cards_for_new_ones()
+    {
+        PageCache.ClearAll();
+        for (var i = 0; i < 2000; i++) PageCache.AddEntry([$"k{i:0000}", "a", "b", "c", "d"]);
+        foreach (var key in new[] { "n1", "n2", "n3" }) Assert.True(PageCache.AddEntry([key, "a", "b", "c", "d"]));
+        var keys = JsonDocument.Parse(File.ReadAllText(PageCache.GetFilePath())).RootElement.EnumerateObject().Select(p => p.Name).ToList();
+        Assert.Equal(2000, keys.Count);
+        Assert.Equal(["k0003", "k0004"], keys.Take(2));
+        Assert.Equal(["n1", "n2", "n3"], keys.TakeLast(3));
+    }
+
+    [Fact]
     public void Timed_keys_written_read_back_the_same()
     {
         var rows = new[] { new TimedKey { Name = " Buff ", Key = "2, 4", EveryMinutes = 500 }, new TimedKey { Name = "Food", Key = "9", EveryMinutes = 0 } };

@@ -87,14 +87,16 @@ public sealed class ProfileStartTests
         try
         {
             using var refused = ProfileSession.Start(failing.Id);
-            Assert.Equal(Strings.GS() + "2" + Strings.Gs(), refused.FailureMessage);
+            Assert.Equal(Strings.GS() + "2" + Strings.Gs(), refused!.FailureMessage);
             Assert.Equal("2", File.ReadAllText(Counter(failing)));
 
             using (var session = ProfileSession.Start(main.Id))
             {
-                Assert.Null(session.FailureMessage);
+                Assert.Null(session!.FailureMessage);
                 Assert.Equal("Main", App.ProfileName);
                 Assert.Equal(StoragePaths.ResolvePath(main.Id), StoragePaths.ResolvedBasePath());
+                Assert.True(ProfileStorage.IsRunning(main.Id));
+                Assert.Null(ProfileSession.Start(main.Id));   // a second start while it is open
                 Assert.True(ProfileStorage.IsRunning(main.Id));
                 Assert.Equal("2", File.ReadAllText(Counter(main)));
                 session.PageUp();

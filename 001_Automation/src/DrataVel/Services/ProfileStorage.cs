@@ -6,13 +6,18 @@
 using System.IO;
 using System.Text.Json;
 using Automation;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace DrataVel.Services;
 
-public sealed class ProfileInfo
+public sealed class ProfileInfo : ObservableObject
 {
+    private string _name = "";
+
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
-    public string Name { get; set; } = "";
+    /// <summary>Observable, so the profile list shows an edited name at once; written out here so
+    /// profiles.json keeps its order of members.</summary>
+    public string Name { get => _name; set => SetProperty(ref _name, value); }
     /// <summary>The chosen IconEntry's name, or empty for none.</summary>
     public string JobIcon { get; set; } = "";
     public DateTime? LastPlayed { get; set; }
