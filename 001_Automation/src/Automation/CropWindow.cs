@@ -128,11 +128,12 @@ public sealed class CropWindow : Window
             {
                 // Converts the band back to image pixels and rounds; with scale 0.5, a band at
                 // left 100 and 300 wide becomes x 200, width 600. The origin is clamped inside the
-                // image and the size is cut so the rectangle ends at the image edge.
+                // image, the size loses what lay before the left or top edge, and it is cut so the
+                // rectangle ends at the image edge.
                 var x = (int)Math.Round(Canvas.GetLeft(_selection) / _scale);
                 var y = (int)Math.Round(Canvas.GetTop(_selection) / _scale);
-                var w = (int)Math.Round(_selection.Width / _scale);
-                var h = (int)Math.Round(_selection.Height / _scale);
+                var w = (int)Math.Round(_selection.Width / _scale) + Math.Min(x, 0);
+                var h = (int)Math.Round(_selection.Height / _scale) + Math.Min(y, 0);
                 x = Math.Clamp(x, 0, image.PixelWidth - 1);
                 y = Math.Clamp(y, 0, image.PixelHeight - 1);
                 SelectedRect = new Int32Rect(x, y, Math.Min(w, image.PixelWidth - x), Math.Min(h, image.PixelHeight - y));

@@ -236,11 +236,12 @@ namespace Automation
             double num2 = System.Math.Clamp(System.Math.Min(this.dragStart.Y, point.Y), 0.0, this.canvas.Height);
             System.Windows.Controls.Canvas.SetLeft(this.selection, num);
             System.Windows.Controls.Canvas.SetTop(this.selection, num2);
-            // The width is capped at canvas width minus left, so the right edge never passes the
-            // image. Example: on an 800-wide canvas, anchor 700 and pointer 950 give left 700 and
-            // width min(250, 100) = 100.
-            this.selection.Width = System.Math.Clamp(System.Math.Abs(point.X - this.dragStart.X), 0.0, this.canvas.Width - num);
-            this.selection.Height = System.Math.Clamp(System.Math.Abs(point.Y - this.dragStart.Y), 0.0, this.canvas.Height - num2);
+            // The right edge is the larger of anchor and pointer, kept on the canvas too, so the
+            // rectangle never passes the image or the anchor. Example: on an 800-wide canvas,
+            // anchor 700 and pointer 950 give left 700 and width 800 - 700 = 100; anchor 100 and
+            // pointer -50 give left 0 and width 100.
+            this.selection.Width = System.Math.Clamp(System.Math.Max(this.dragStart.X, point.X), 0.0, this.canvas.Width) - num;
+            this.selection.Height = System.Math.Clamp(System.Math.Max(this.dragStart.Y, point.Y), 0.0, this.canvas.Height) - num2;
         }
 
         /// <summary>Invoked when the selection is confirmed by the user.</summary>

@@ -162,7 +162,7 @@ namespace DrataVel
                     UseShellExecute = false
                 };
                 LicenseGate.PassLicenseTo(processStartInfo);
-                Process.Start(processStartInfo);
+                Process.Start(processStartInfo)?.Dispose();
             }
 
             // Marked open at once. The next Refresh replaces this with IsRunning's answer.

@@ -117,9 +117,11 @@ public sealed class Updater
             if (Latest?.MovedTo is [_, ..] moved && moved.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
                 && !moved.Equals(url, StringComparison.OrdinalIgnoreCase))
             {
-                UpdateManifest? there = await ReadManifestAsync(moved, ct);
-                // If the new address yields no list, the first list and its address are kept and
-                // nothing is remembered.
+                UpdateManifest? there = null;
+                try { there = await ReadManifestAsync(moved, ct); }
+                catch (Exception ex) when (ex is not OperationCanceledException) { Trace.WriteLine("moved update list: " + ex.Message); }
+                // If the new address yields no list or can't be read, the first list and its
+                // address are kept and nothing is remembered.
                 if (there is not null)
                 {
                     Latest = there;
@@ -212,8 +214,12 @@ public sealed class Updater
             // is not fetched again.
             var file = Path.Combine(cacheDir, Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(relative))).Substring(0, 16) + Path.GetExtension(relative));
             // Size 0 is harmless because DownloadAsync only uses it for progress, and none is
-            // asked for here.
-            if (!File.Exists(file)) await DownloadAsync(Resolve(relative), file, 0, ct);
+            // asked for here. The picture takes its cache name only once it is whole.
+            if (!File.Exists(file))
+            {
+                await DownloadAsync(Resolve(relative), file + ".part", 0, ct);
+                File.Move(file + ".part", file, true);
+            }
             return file;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

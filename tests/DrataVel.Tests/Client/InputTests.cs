@@ -227,15 +227,18 @@ public sealed class MountTests
     }
 
     [Fact]
-    public async Task The_watcher_reports_a_change_of_riding_once_and_nothing_for_a_stale_view()
+    public async Task The_watcher_reports_a_change_of_riding_once_and_nothing_while_suppressed_or_for_a_stale_view()
     {
         var (page, overlay, _) = Game();
-        var watcher = new MountWatcher(overlay, new Settings());
+        var watcher = new MountWatcher(overlay, new Settings { MountKey = "m" });
         var denied = new List<string>();
         watcher.Denied += denied.Add;
 
         page.Post(View(true));
+        watcher.SuppressUntil = DateTime.UtcNow.AddSeconds(1);
+        watcher.StartPolling("m");
         await Task.Delay(800);
+        watcher.SuppressUntil = DateTime.MinValue;
         watcher.StartPolling("m");
         page.Post(View(false));
         await Task.Delay(400);

@@ -61,7 +61,7 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public async Task A_moved_list_is_followed_only_to_https_and_not_remembered_when_unread()
+    public async Task A_moved_list_is_followed_only_to_https_and_when_unread_the_first_is_kept_and_nothing_remembered()
     {
         using var web = new WebFolder(TestFiles.NewDir());
         var list = new ListFolder();
@@ -76,7 +76,7 @@ public sealed class UpdaterTests : IDisposable
         var hungUp = https.AcceptTcpClientAsync().ContinueWith(t => t.Result.Close());
         list.List.MovedTo = $"https://127.0.0.1:{((IPEndPoint)https.LocalEndpoint).Port}/list.json";
         list.Write();
-        Assert.False(await new Updater().CheckAsync(default));
+        Assert.Equal("2.0", (await CheckedAsync(list.ListPath)).Latest!.Version);
         await hungUp;
         https.Stop();
         Assert.Equal(list.ListPath, new Updater().ManifestUrl());

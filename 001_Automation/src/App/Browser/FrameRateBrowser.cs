@@ -209,8 +209,12 @@ public sealed class FrameRateBrowser : ChromiumWebBrowser, IBrowserHost2
 
   private void OnLoaded( object sender, RoutedEventArgs e )
   {
+    // Loaded fires again after every unload, so the handler is taken off before it is added.
     if ( Window.GetWindow( this ) is { } window )
+    {
+      window.LocationChanged -= OnWindowLocationChanged;
       window.LocationChanged += OnWindowLocationChanged;
+    }
 
     RefreshFrameRate();
     // The first handler choice uses the current DPI; later changes arrive through OnDpiChanged.
