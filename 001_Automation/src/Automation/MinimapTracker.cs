@@ -83,7 +83,7 @@ public sealed class MinimapTracker
 
     private async Task UpdateRegionAsync()
     {
-        double[] canvas = this.overlay.A?.Canvas;
+        double[] canvas = this.overlay.CanvasReport?.Canvas;
         // The cycle is skipped unless the overlay reports exactly four values, read as left, top,
         // width and height.
         if (canvas is not { Length: 4 })
@@ -125,14 +125,14 @@ public sealed class MinimapTracker
         }
 
         // When no rectangle is found, the previously cached regions stay in place.
-        RectMath.ScreenRect? rect = RectMath.A(image.GetPixels(), image.GetWidth(), image.GetHeight(), image.D());
+        RectMath.ScreenRect? rect = RectMath.FindFramedRect(image.GetPixels(), image.GetWidth(), image.GetHeight(), image.Stride());
         if (rect == null)
         {
             return;
         }
 
-        (double x1, double y1) = image.A(rect.Value.A(), rect.Value.a()); // Top-left
-        (double x2, double y2) = image.A(rect.Value.B(), rect.Value.b()); // Bottom-right
+        (double x1, double y1) = image.MapBack(rect.Value.Left(), rect.Value.Top()); // Top-left
+        (double x2, double y2) = image.MapBack(rect.Value.Right(), rect.Value.Bottom()); // Bottom-right
 
         // This is read before the overwrite so that the change check below compares against the
         // last published value.

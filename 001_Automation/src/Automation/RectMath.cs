@@ -10,17 +10,17 @@ public static class RectMath
 {
     private const int MinSide = 40;
 
-    /// <summary>A rectangle in image pixels: A() a() the top-left x and y, B() b() the bottom-right ones (inclusive).</summary>
+    /// <summary>A rectangle in image pixels: the top-left x and y and the bottom-right ones (inclusive).</summary>
     public readonly struct ScreenRect(int left, int top, int right, int bottom)
     {
-        public int A() => left;
-        public int a() => top;
-        public int B() => right;
-        public int b() => bottom;
+        public int Left() => left;
+        public int Top() => top;
+        public int Right() => right;
+        public int Bottom() => bottom;
     }
 
     /// <summary>The largest one-colour-framed rectangle in the BGRA picture, or null if there is none.</summary>
-    public static ScreenRect? A(byte[] pixels, int width, int height, int stride)
+    public static ScreenRect? FindFramedRect(byte[] pixels, int width, int height, int stride)
     {
         int Colour(int x, int y) => pixels[y * stride + x * 4] | pixels[y * stride + x * 4 + 1] << 8 | pixels[y * stride + x * 4 + 2] << 16;
 

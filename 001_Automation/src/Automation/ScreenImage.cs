@@ -14,8 +14,8 @@ public sealed class ScreenImage(byte[] pixels, int width, int height, double lef
     public int GetHeight() => height;
 
     /// <summary>Bytes per row, the step RectMath takes from one row to the next.</summary>
-    public int D() => width * 4;
+    public int Stride() => width * 4;
 
     /// <summary>An image pixel mapped back to the coordinates the picture was captured at.</summary>
-    public (double X, double Y) A(double x, double y) => (left + x * rectWidth / width, top + y * rectHeight / height);
+    public (double X, double Y) MapBack(double x, double y) => (left + x * rectWidth / width, top + y * rectHeight / height);
 }

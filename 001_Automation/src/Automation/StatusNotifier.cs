@@ -18,7 +18,7 @@ public static class StatusNotifier
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(IntPtr window);
 
-    public static void A(string title)
+    public static void BringToFront(string title)
     {
         var window = FindWindow(null, title);
         if (window == IntPtr.Zero)

@@ -39,7 +39,7 @@ public static class App
         // A profile that is already open is brought forward instead of opened twice.
         if (ProfileSession.Start(id) is not { } session)
         {
-            StatusNotifier.A(MainWindow.TitleFor(ProfileName!));
+            StatusNotifier.BringToFront(MainWindow.TitleFor(ProfileName!));
             return 0;
         }
         return application.Run(new MainWindow(session));

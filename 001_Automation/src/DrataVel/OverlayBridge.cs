@@ -30,7 +30,7 @@ public sealed class OverlayBridge
     }
 
     /// <summary>The last canvas rectangle reported, or null before the first.</summary>
-    public CanvasReport? A { get; private set; }
+    public CanvasReport? CanvasReport { get; private set; }
 
     public GameView? GameView { get; private set; }
 
@@ -45,7 +45,7 @@ public sealed class OverlayBridge
             using var report = JsonDocument.Parse(json);
             var root = report.RootElement;
             if (root.TryGetProperty("canvas", out var canvas))
-                A = new CanvasReport(canvas.EnumerateArray().Select(v => v.GetDouble()).ToArray());
+                CanvasReport = new CanvasReport(canvas.EnumerateArray().Select(v => v.GetDouble()).ToArray());
             if (root.TryGetProperty("status", out var status))
                 GameView = new GameView(status.GetString() ?? "",
                     root.TryGetProperty("riding", out var riding) && riding.ValueKind != JsonValueKind.Null ? riding.GetBoolean() : null,

@@ -141,10 +141,10 @@ namespace DrataVel
         private void Launch(ProfileCard card)
         {
             // Already running: nothing starts. Only the window title from MainWindow.TitleFor is
-            // passed to StatusNotifier.A.
+            // passed to StatusNotifier.BringToFront.
             if (ProfileStorage.IsRunning(card.Profile.Id))
             {
-                StatusNotifier.A(MainWindow.TitleFor(card.Profile.Name));
+                StatusNotifier.BringToFront(MainWindow.TitleFor(card.Profile.Name));
                 return;
             }
 
