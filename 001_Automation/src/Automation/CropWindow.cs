@@ -28,7 +28,7 @@ public sealed class CropWindow : Window
     private readonly BitmapSource _source;
     private readonly Canvas _canvas;
     private readonly Rectangle _selection;
-    private readonly Ellipse _pathMarker;
+    private readonly Ellipse _anchorMarker;
     private readonly TextBox _pictureName;
     private readonly Button _applyButton;
     private readonly TextBlock _hint;
@@ -40,7 +40,7 @@ public sealed class CropWindow : Window
     /// <summary>
     /// True when an existing region was passed in; the drag handlers then leave the band alone.
     /// </summary>
-    private readonly bool _interactive;
+    private readonly bool _fixedRegion;
     private Point _dragStart;
     private bool _dragging;
 
@@ -59,7 +59,7 @@ public sealed class CropWindow : Window
     public CropWindow(BitmapSource image, Int32Rect? existing, string name)
     {
         _source = image;
-        _interactive = existing is not null;
+        _fixedRegion = existing is not null;
         Title = existing is null ? Messages.Strings.ef() : Messages.Strings.eF() + name;
         Width = 1200;
         Height = 860;
@@ -89,15 +89,15 @@ public sealed class CropWindow : Window
             Visibility = Visibility.Collapsed,
         };
 
-        _pathMarker = new Ellipse { Width = 14, Height = 14, Stroke = Brushes.Red, StrokeThickness = 3, Visibility = Visibility.Collapsed };
+        _anchorMarker = new Ellipse { Width = 14, Height = 14, Stroke = Brushes.Red, StrokeThickness = 3, Visibility = Visibility.Collapsed };
         _canvas.Children.Add(_selection);
-        _canvas.Children.Add(_pathMarker);
+        _canvas.Children.Add(_anchorMarker);
         // Capturing the mouse keeps move and release events coming to the canvas while the pointer
         // is outside it during a drag.
         _canvas.MouseLeftButtonDown += (_, e) => { _dragStart = e.GetPosition(_canvas); _dragging = true; _canvas.CaptureMouse(); e.Handled = true; };
         _canvas.MouseMove += (_, e) =>
         {
-            if (!_dragging || _interactive)
+            if (!_dragging || _fixedRegion)
                 return;
             var now = e.GetPosition(_canvas);
             if (Math.Abs(now.X - _dragStart.X) + Math.Abs(now.Y - _dragStart.Y) < 6)
@@ -111,7 +111,7 @@ public sealed class CropWindow : Window
             _selection.Visibility = Visibility.Visible;
 
             // A redrawn band clears the anchor.
-            Anchor = null; _pathMarker.Visibility = Visibility.Collapsed;
+            Anchor = null; _anchorMarker.Visibility = Visibility.Collapsed;
         };
         _canvas.MouseLeftButtonUp += (_, e) =>
         {
@@ -124,7 +124,7 @@ public sealed class CropWindow : Window
             // click.
             var moved = Math.Abs(e.GetPosition(_canvas).X - _dragStart.X)
                       + Math.Abs(e.GetPosition(_canvas).Y - _dragStart.Y) >= 6;
-            if (moved && !_interactive)
+            if (moved && !_fixedRegion)
             {
                 // Converts the band back to image pixels and rounds; with scale 0.5, a band at
                 // left 100 and 300 wide becomes x 200, width 600. The origin is clamped inside the
@@ -152,9 +152,9 @@ public sealed class CropWindow : Window
                     Anchor = new Point(px, py);
                     // The 14-unit marker is shifted by half its size so that its centre sits on
                     // the click.
-                    Canvas.SetLeft(_pathMarker, e.GetPosition(_canvas).X - 7);
-                    Canvas.SetTop(_pathMarker, e.GetPosition(_canvas).Y - 7);
-                    _pathMarker.Visibility = Visibility.Visible;
+                    Canvas.SetLeft(_anchorMarker, e.GetPosition(_canvas).X - 7);
+                    Canvas.SetTop(_anchorMarker, e.GetPosition(_canvas).Y - 7);
+                    _anchorMarker.Visibility = Visibility.Visible;
                 }
             }
             UpdateButtons();
@@ -217,7 +217,7 @@ public sealed class CropWindow : Window
             ? Messages.Strings.ej()
             : !Anchor.HasValue
             ? Messages.Strings.eJ()
-            : _interactive ? Messages.Strings.ei()
+            : _fixedRegion ? Messages.Strings.ei()
             : Messages.Strings.eI();
         // Apply needs a region, an anchor and a non-empty trimmed name.
         _applyButton.IsEnabled = selected && Anchor.HasValue && EnteredName.Length > 0;

@@ -112,7 +112,7 @@ public sealed class FrameStatsReporter
 
     // The third field is read only when a fourth exists, because the detail text pairs it with
     // parts[3].
-    double workerManagement = parts.Length > 3 ? double.Parse( parts[ 2 ], CultureInfo.InvariantCulture ) : -1;
+    double peak = parts.Length > 3 ? double.Parse( parts[ 2 ], CultureInfo.InvariantCulture ) : -1;
     
     if ( GetPaintRate() >= 0 )
       SetPaintRate( (int) Math.Round( Interlocked.Exchange( ref paintCount, 0 ) / elapsedSeconds ) );
@@ -120,7 +120,7 @@ public sealed class FrameStatsReporter
     SetDetail( string.Concat( $"{Strings.mn()}{GetFps()}{Strings.mO()}",
                       GetPaintRate() < 0 ? Strings.CM() : $"{Strings.mo()}{GetPaintRate()}{Strings.mO()}",
                       GetCost() < 0 ? Strings.mP() : $"{Strings.mp()}{GetCost().ToString( Strings.GN() )}{Strings.mQ()}",
-                      workerManagement < 0 ? Strings.CM() : $"{Strings.mq()}{workerManagement.ToString( Strings.GN() )}{Strings.cR()}{parts[ 3 ]}{Strings.de()}",
+                      peak < 0 ? Strings.CM() : $"{Strings.mq()}{peak.ToString( Strings.GN() )}{Strings.cR()}{parts[ 3 ]}{Strings.de()}",
                       parts.Length > 4 && parts[ 4 ].Length > 0 ? Strings.mR() + parts[ 4 ] : Strings.CM(),
                       extraInfo?.Invoke() is { Length: > 0 } extra ? Strings.Cx() + extra : Strings.CM() ) );
 

@@ -73,11 +73,11 @@ public static class RefreshRateDetector
     private const int MonitorDefaultToNearest = 2;
     private const int EnumCurrentSettings = -1;
     [DllImport("user32.dll")]
-    private static extern IntPtr MonitorFromWindow(IntPtr p0, int p1);
+    private static extern IntPtr MonitorFromWindow(IntPtr window, int flags);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool GetMonitorInfo(IntPtr p0, ref MonitorInfoEx p1);
+    private static extern bool GetMonitorInfo(IntPtr monitor, ref MonitorInfoEx info);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool EnumDisplaySettings(string p0, int p1, ref DeviceMode p2);
+    private static extern bool EnumDisplaySettings(string deviceName, int modeNumber, ref DeviceMode mode);
 
     /// <summary>Returns the refresh rate of the window's monitor (or the primary display), snapped to a common rate when close.</summary>
     public static int GetRefreshRate(IntPtr windowHandle)

@@ -2,8 +2,8 @@
  * Measures a horizontal coloured bar in raw frames with four bytes per pixel, rows packed with no
  * padding, and red, green and blue at offsets 2, 1 and 0. EstimateHue picks the bar's colour from
  * a region. FitRegion shrinks a region to the pixels of that colour. MeasureRegion then reports
- * how far the bar extends. Each region object carries learned state: its hue, plus a lastBottom
- * that stores the column where a full bar ends. That column is adopted only once a near-full
+ * how far the bar extends. Each region object carries learned state: its hue, plus the column
+ * where a full bar ends. That column is adopted only once a near-full
  * reading repeats, so later percentages are scaled against the real bar length rather than the
  * region width.
  */
@@ -66,33 +66,33 @@ public static class RegionScanner
         var filledEnd = lastColumn + 1;
         // Only a reading that reaches within EdgeMargin of the right side and beyond the stored
         // end is considered as a new full-bar end.
-        if (filledEnd >= width - EdgeMargin(width) && filledEnd > (region.GetLastBottom() ?? 0))
+        if (filledEnd >= width - EdgeMargin(width) && filledEnd > (region.GetFullBarEnd() ?? 0))
         {
             var state = trackingStates.GetOrCreateValue(region);
             // Within one column counts as the same candidate. Otherwise the count restarts at this
             // new position.
-            if (Math.Abs(state.Row - filledEnd) <= 1)
+            if (Math.Abs(state.Column - filledEnd) <= 1)
             {
                 state.Hits++;
             }
             else
             {
-                state.Row = filledEnd;
+                state.Column = filledEnd;
                 state.Hits = 1;
             }
 
             // The first candidate is adopted at once. Later ones must repeat for
             // StableFramesRequired frames (3) before they replace the stored end.
-            if (region.GetLastBottom() == null || state.Hits >= StableFramesRequired)
+            if (region.GetFullBarEnd() == null || state.Hits >= StableFramesRequired)
             {
-                region.SetLastBottom(filledEnd);
+                region.SetFullBarEnd(filledEnd);
             }
         }
 
         // Width 200, firstColumn 10, lastColumn 99, stored end 190: filledEnd is 100 and fullEnd
         // is 190. The result is 90*100/180, so percent is 50. The divisor is always positive
         // because fullEnd exceeds firstColumn.
-        var fullEnd = region.GetLastBottom() is { } lastBottom && lastBottom > firstColumn ? Math.Min(lastBottom, width) : width;
+        var fullEnd = region.GetFullBarEnd() is { } storedEnd && storedEnd > firstColumn ? Math.Min(storedEnd, width) : width;
         var percent = (int)Math.Round((filledEnd - firstColumn) * 100.0 / (fullEnd - firstColumn));
         // With width 200 the limit is max(3, 6) = 6, so the bar counts as starting near the edge
         // if it begins in columns 0 to 6.
@@ -153,7 +153,7 @@ public static class RegionScanner
         // A bar that reaches near the right edge is trimmed to its last coloured column. A shorter
         // bar keeps the original right edge, leaving room for it to grow.
         var reachesEnd = lastColumn + 1 >= width - EdgeMargin(width);
-        // The new region copies only the bounds and hue, so lastBottom and tracking state start
+        // The new region copies only the bounds and hue, so the bar end and tracking state start
         // empty.
         var fitted = new ScanRegion();
         fitted.SetLeft(left + firstColumn);
@@ -348,12 +348,12 @@ public static class RegionScanner
     }
 
     /// <summary>
-    /// Row holds the candidate full-bar end column and Hits holds how many consecutive frames have
+    /// Column holds the candidate full-bar end and Hits holds how many consecutive frames have
     /// been within one column of it.
     /// </summary>
     private sealed class TrackingState
     {
-        public int Row;
+        public int Column;
 
         public int Hits;
     }

@@ -12,10 +12,10 @@ public class ScanRegion
     private int height;
     private double? hue;
     /// <summary>
-    /// Null until MeasureRegion first sees a near-full bar. It stores a column count from the
-    /// region's left edge, not a row.
+    /// Null until MeasureRegion first sees a near-full bar: a column count from the region's left
+    /// edge.
     /// </summary>
-    private int? lastBottom;
+    private int? fullBarEnd;
 
     public int GetLeft() => this.left;
 
@@ -37,9 +37,9 @@ public class ScanRegion
 
     public void SetHue(double? value) => this.hue = value;
 
-    public int? GetLastBottom() => this.lastBottom;
+    public int? GetFullBarEnd() => this.fullBarEnd;
 
-    public void SetLastBottom(int? value) => this.lastBottom = value;
+    public void SetFullBarEnd(int? value) => this.fullBarEnd = value;
 
     /// <summary>
     /// Requires height 2, stricter than ClampRegion, which accepts a single row.

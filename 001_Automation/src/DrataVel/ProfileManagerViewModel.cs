@@ -67,10 +67,10 @@ namespace DrataVel
                 card.IsOpen = ProfileStorage.IsRunning(card.Profile.Id);
             }
 
-            var num = this.Cards.Count(c => c.IsOpen);
+            var open = this.Cards.Count(c => c.IsOpen);
             // Shows running count and total. Strings.CM() or Strings.du() is chosen by whether the
             // total is exactly 1.
-            this.OpenSummary = $"{num}{Strings.ey()}{this.Cards.Count}{Strings.eZ()}{(this.Cards.Count == 1 ? Strings.CM() : Strings.du())}{Strings.ez()}";
+            this.OpenSummary = $"{open}{Strings.ey()}{this.Cards.Count}{Strings.eZ()}{(this.Cards.Count == 1 ? Strings.CM() : Strings.du())}{Strings.ez()}";
         }
 
         /// <summary>Runs the new profile workflow.</summary>

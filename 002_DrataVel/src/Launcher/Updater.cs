@@ -252,13 +252,13 @@ public sealed class Updater
     {
         // Callers must have checked LauncherUpdateAvailable, since Latest and its Launcher are
         // taken as non-null.
-        var l = Latest!.Launcher!;
+        var launcher = Latest!.Launcher!;
         var exe = Environment.ProcessPath!;
         var download = exe + ".new";
         Progress?.Invoke("Updating the Launcher…", 0);
-        await DownloadAsync(Resolve(l.Url), download, l.Size, ct);
+        await DownloadAsync(Resolve(launcher.Url), download, launcher.Size, ct);
         // A file that fails the check is deleted, so a bad download never reaches the swap below.
-        if (!HashMatches(download, l.Sha256))
+        if (!HashMatches(download, launcher.Sha256))
         {
             File.Delete(download);
             throw new IOException("The new Launcher didn't download correctly.");

@@ -65,16 +65,16 @@ public sealed class ScreenTests
     {
         var region = Region(0, 0, 200, 10, 0);
         Assert.Equal(new DetectionResult(100, true, true), RegionScanner.MeasureRegion(Bar(190), 200, 10, region));
-        Assert.Equal(190, region.GetLastBottom());
+        Assert.Equal(190, region.GetFullBarEnd());
         Assert.Equal(new DetectionResult(50, true, true), RegionScanner.MeasureRegion(Bar(96), 200, 10, region));
         Assert.False(RegionScanner.MeasureRegion(Bar(96, step: 3), 200, 10, region).GetIsDense());
         Assert.Equal(new DetectionResult(0, false), RegionScanner.MeasureRegion(Bar(0), 200, 10, region));
 
         RegionScanner.MeasureRegion(Bar(199), 200, 10, region);
         RegionScanner.MeasureRegion(Bar(199), 200, 10, region);
-        Assert.Equal(190, region.GetLastBottom());
+        Assert.Equal(190, region.GetFullBarEnd());
         RegionScanner.MeasureRegion(Bar(199), 200, 10, region);
-        Assert.Equal(199, region.GetLastBottom());
+        Assert.Equal(199, region.GetFullBarEnd());
         Assert.Equal(48, RegionScanner.MeasureRegion(Bar(96), 200, 10, region).GetPercent());
         Assert.Equal(new DetectionResult(0, false), RegionScanner.MeasureRegion(Bar(96), 200, 10, Region(0, 0, 200, 10)));
     }

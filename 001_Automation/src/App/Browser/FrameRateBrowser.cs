@@ -48,14 +48,13 @@ public sealed class FrameRateBrowser : ChromiumWebBrowser, IBrowserHost2
     if ( Window.GetWindow( this ) is not { } window )
       return;
 
-    // Holds the refresh rate detected for the window's handle.
-    int dpi = RefreshRateDetector.GetRefreshRate( new WindowInteropHelper( window ).Handle );
+    int rate = RefreshRateDetector.GetRefreshRate( new WindowInteropHelper( window ).Handle );
 
     // LocationChanged fires often, so the host is updated only when the rate actually differs.
-    if ( dpi == GetFrameRate() )
+    if ( rate == GetFrameRate() )
       return;
 
-    SetFrameRate( dpi );
+    SetFrameRate( rate );
     ApplyFrameRate();
   }
 
@@ -113,17 +112,17 @@ public sealed class FrameRateBrowser : ChromiumWebBrowser, IBrowserHost2
   }
 
   private Func<bool>? suppressKeys;
-  public Func<bool>? IsReady() { return suppressKeys; }
+  public Func<bool>? GetSuppressKeys() { return suppressKeys; }
   public void SetSuppressKeys( Func<bool>? value ) { suppressKeys = value; }
 
   private Action? suppressedKeyAction;
-  public Action? CloseAction() { return suppressedKeyAction; }
+  public Action? GetSuppressedKeyAction() { return suppressedKeyAction; }
   public void SetSuppressedKeyAction( Action? value ) { suppressedKeyAction = value; }
 
   /// <summary>
   /// A null predicate counts as not suppressing.
   /// </summary>
-  private bool ShouldSuppressKeys() { return IsReady()?.Invoke() == true; }
+  private bool ShouldSuppressKeys() { return GetSuppressKeys()?.Invoke() == true; }
 
   private readonly HashSet<Key> pressedKeys = [ ];
   private    DateTime                   lastKeyUtc = DateTime.MinValue;
@@ -142,7 +141,7 @@ public sealed class FrameRateBrowser : ChromiumWebBrowser, IBrowserHost2
       // Held keys auto-repeat, so only the first press runs the action, while every repeat is
       // still swallowed.
       if ( !e.IsRepeat )
-        CloseAction()?.Invoke();
+        GetSuppressedKeyAction()?.Invoke();
 
       e.Handled = true;
 
