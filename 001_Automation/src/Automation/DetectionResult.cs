@@ -70,7 +70,7 @@ public readonly struct DetectionResult : IEquatable<DetectionResult>
     {
         // Null or any other boxed type yields false; a boxed DetectionResult is compared field by
         // field.
-        return obj is DetectionResult && this.Equals((DetectionResult)obj);
+        return obj is DetectionResult other && this.Equals(other);
     }
 
     public bool Equals(DetectionResult other)

@@ -38,12 +38,12 @@ public sealed class MinimapTracker
     private Func<bool> canPoll;
 
     /// <param name="overlay">Overlay that reports the canvas rectangle.</param>
-    /// <param name="peek">Captures a <see cref="ScreenImage"/> of the game view.</param>
+    /// <param name="captureImage">Captures a <see cref="ScreenImage"/> of the game view.</param>
     /// <param name="canPoll">Returns true when a sample may be taken.</param>
-    public MinimapTracker(OverlayBridge overlay, Func<double, double, double, double, Task<ScreenImage>> peek, Func<bool> canPoll)
+    public MinimapTracker(OverlayBridge overlay, Func<double, double, double, double, Task<ScreenImage>> captureImage, Func<bool> canPoll)
     {
         this.overlay = overlay;
-        this.captureImage = peek;
+        this.captureImage = captureImage;
         this.canPoll = canPoll;
     }
 
@@ -111,14 +111,14 @@ public sealed class MinimapTracker
         double captureWidth = Math.Min(width, 360);
         // This leaves 100 above and 208 below the captured strip; a canvas 800 high gives 492, and
         // any canvas under 408 high is skipped.
-        double captureHeight = height - 208 - 100;
+        double captureHeight = height - ReservedHeight - TopOffset;
         if (captureHeight < 100)
         {
             return; // not enough vertical room — skip this cycle
         }
 
         // The strip starts 100 below the canvas top and is at most 360 wide.
-        ScreenImage image = await this.captureImage(left, top + 100, captureWidth, captureHeight);
+        ScreenImage image = await this.captureImage(left, top + TopOffset, captureWidth, captureHeight);
         if (image == null)
         {
             return;

@@ -62,7 +62,7 @@ public static class PatternMatcher
                 var matched = 0;
                 foreach (var point in Signature)
                 {
-                    var (row, column, red, green, blue) = (point.Item1, point.Item2, point.Item3, point.Item4, point.Item5);
+                    var (row, column, red, green, blue) = point;
                     var index = (((top + row) * image.GetWidth()) + left + column) * 4;
                     if (Math.Abs(pixels[index + 2] - red) + Math.Abs(pixels[index + 1] - green) + Math.Abs(pixels[index] - blue) < 110)
                     {

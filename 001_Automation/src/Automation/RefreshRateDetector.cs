@@ -6,17 +6,6 @@ namespace Automation;
 /// <summary>Detects the refresh rate of the monitor that shows a window.</summary>
 public static class RefreshRateDetector
 {
-    private sealed class RefreshRateSearch
-    {
-        public int detectedRate;
-        public RefreshRateSearch()
-        {
-        }
-        internal int DistanceToDetected(int rate)
-        {
-            return Math.Abs(rate - detectedRate);
-        }
-    }
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct MonitorInfoEx
     {
@@ -82,7 +71,6 @@ public static class RefreshRateDetector
     /// <summary>Returns the refresh rate of the window's monitor (or the primary display), snapped to a common rate when close.</summary>
     public static int GetRefreshRate(IntPtr windowHandle)
     {
-        var search = new RefreshRateSearch();
         var monitor = windowHandle == IntPtr.Zero ? IntPtr.Zero : MonitorFromWindow(windowHandle, MonitorDefaultToNearest);
         string deviceName = null;
         if (monitor != IntPtr.Zero)
@@ -105,11 +93,11 @@ public static class RefreshRateDetector
             return 60;
         }
 
-        search.detectedRate = mode.DisplayFrequency;
-        var nearest = CommonRates.OrderBy<int, int>(search.DistanceToDetected).First();
-        if (Math.Abs(nearest - search.detectedRate) > 2)
+        var detectedRate = mode.DisplayFrequency;
+        var nearest = CommonRates.OrderBy(rate => Math.Abs(rate - detectedRate)).First();
+        if (Math.Abs(nearest - detectedRate) > 2)
         {
-            return Math.Clamp(search.detectedRate, 30, 360);
+            return Math.Clamp(detectedRate, 30, 360);
         }
 
         return nearest;

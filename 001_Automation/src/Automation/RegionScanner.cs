@@ -222,7 +222,7 @@ public static class RegionScanner
                 var index = ((top + row) * stride) + ((left + column) * 4);
                 RgbToHsv(frame[index + 2], frame[index + 1], frame[index], out var hue, out var saturation, out var brightness);
                 // Weak or dark pixels are skipped before bucketing.
-                if (saturation < .35 || brightness < MinBrightness)
+                if (saturation < MinSaturation || brightness < MinBrightness)
                 {
                     continue;
                 }
@@ -295,7 +295,7 @@ public static class RegionScanner
     private static bool IsPixelMatch(byte red, byte green, byte blue, double hue)
     {
         RgbToHsv(red, green, blue, out var pixelHue, out var saturation, out var brightness);
-        if (saturation < .35 || brightness < MinBrightness)
+        if (saturation < MinSaturation || brightness < MinBrightness)
         {
             return false;
         }

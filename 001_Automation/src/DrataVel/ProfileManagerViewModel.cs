@@ -150,7 +150,7 @@ namespace DrataVel
 
             // LastPlayed is stamped and saved before the start attempt, even if ProcessPath is
             // null.
-            card.Profile.LastPlayed = new DateTime?(DateTime.Now);
+            card.Profile.LastPlayed = DateTime.Now;
             ProfileStorage.SaveProfiles(this._profiles);
             var path = Environment.ProcessPath;
             if (path != null)
