@@ -42,13 +42,13 @@ public sealed class DigitKeys : UserControl
             // Each click handler captures its own copy of the digit.
             int digit = i;
             // FindResource throws if the application's resources hold no "Tag" style.
-            ToggleButton t = digits[i] = new ToggleButton
+            ToggleButton button = digits[i] = new ToggleButton
             {
                 Content = i.ToString(),
                 Style = (Style)Application.Current.FindResource("Tag"),
             };
-            t.Click += (_, _) => Toggle(digit.ToString());
-            grid.Children.Add(t);
+            button.Click += (_, _) => Toggle(digit.ToString());
+            grid.Children.Add(button);
         }
         Content = grid;
         Show();

@@ -29,7 +29,7 @@ public sealed class KeyPicker : UserControl
             nameof(Key),
             typeof(string),
             typeof(KeyPicker),
-            new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (c, d) => ((KeyPicker)c).ShowKey())
+            new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (picker, _) => ((KeyPicker)picker).ShowKey())
     );
 
     /// <summary>
@@ -51,14 +51,14 @@ public sealed class KeyPicker : UserControl
             "LineFromX",
             typeof(double),
             typeof(KeyPicker),
-            new PropertyMetadata(0d, (c, d) => ((KeyPicker)c).DrawLine())
+            new PropertyMetadata(0d, (picker, _) => ((KeyPicker)picker).DrawLine())
     );
 
     private static readonly DependencyProperty LineToXProperty = DependencyProperty.Register(
             "LineToX",
             typeof(double),
             typeof(KeyPicker),
-            new PropertyMetadata(0d, (c, d) => ((KeyPicker)c).DrawLine())
+            new PropertyMetadata(0d, (picker, _) => ((KeyPicker)picker).DrawLine())
     );
 
     /// <summary>
@@ -120,7 +120,7 @@ public sealed class KeyPicker : UserControl
             };
             // Passes the current digit along, so switching modifier with no digit chosen only
             // records the pending modifier and leaves Key empty.
-            mod.Click += (c, d) => Choose(modifier, Digit());
+            mod.Click += (_, _) => Choose(modifier, Digit());
             mods.Children.Add(mod);
             _mods[i] = mod;
         }
@@ -136,7 +136,7 @@ public sealed class KeyPicker : UserControl
             };
             // Tapping the lit digit again passes null when AllowEmpty is set. For example, if Key
             // ends in 5 and 5 is tapped, Key becomes empty while the modifier stays pending.
-            button.Click += (c, d) => Choose(Modifier(), Digit() == digit && AllowEmpty ? null : digit);
+            button.Click += (_, _) => Choose(Modifier(), Digit() == digit && AllowEmpty ? null : digit);
             digits.Children.Add(button);
             _digits[i] = button;
         }
@@ -160,7 +160,7 @@ public sealed class KeyPicker : UserControl
         _area.Children.Add(stack);
         _area.Children.Add(_line);
         // A resize moves the line to the new chip positions at once, without sliding.
-        _area.SizeChanged += (c, d) => PlaceLine(false);
+        _area.SizeChanged += (_, _) => PlaceLine(false);
         Content = _area;
         ShowKey();
     }
