@@ -3,9 +3,8 @@
  * padding, and red, green and blue at offsets 2, 1 and 0. EstimateHue picks the bar's colour from
  * a region. FitRegion shrinks a region to the pixels of that colour. MeasureRegion then reports
  * how far the bar extends. Each region object carries learned state: its hue, plus the column
- * where a full bar ends. That column is adopted only once a near-full
- * reading repeats, so later percentages are scaled against the real bar length rather than the
- * region width.
+ * where a full bar ends. That column is adopted only once a near-full reading repeats, so later
+ * percentages are scaled against the real bar length rather than the region width.
  */
 using System;
 using System.Runtime.CompilerServices;
